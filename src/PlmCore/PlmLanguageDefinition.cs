@@ -1,0 +1,10 @@
+namespace PlmCore;
+
+internal enum PlmTokenKind
+{
+    Identifier,
+    Number,
+    String,
+    Symbol,
+    End
+}
