@@ -1,0 +1,3 @@
+namespace LanguageCore;
+
+public sealed record LanguageDiagnostic(string Message, int Line, int Column, string Severity);
