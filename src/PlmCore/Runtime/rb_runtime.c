@@ -1,12 +1,16 @@
 /* rb_runtime.c: the C runtime that PlmCore writes ahead of each translated program. */
 #define _POSIX_C_SOURCE 200809L
 #include <ctype.h>
+#include <errno.h>
+#include <inttypes.h>
 #include <math.h>
+#include <regex.h>
 #include <stddef.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
+#include <strings.h>
 #include <time.h>
 
 /* Console: PRINT and READ. */
@@ -105,4 +109,218 @@ static double rb_datetime_now(void)
     struct timespec now;
     clock_gettime(CLOCK_REALTIME, &now);
     return (double)now.tv_sec + (double)now.tv_nsec / 1e9;
+}
+
+/* Random numbers: SplitMix64, from a fixed seed until RANDOM_SEED. */
+static uint64_t rb_random_state;
+
+static int rb_random_seed(uint64_t seed)
+{
+    rb_random_state = seed;
+    return 1;
+}
+
+static uint64_t rb_random_next(void)
+{
+    uint64_t mixed = rb_random_state += UINT64_C(0x9E3779B97F4A7C15);
+    mixed = (mixed ^ (mixed >> 30)) * UINT64_C(0xBF58476D1CE4E5B9);
+    mixed = (mixed ^ (mixed >> 27)) * UINT64_C(0x94D049BB133111EB);
+    return mixed ^ (mixed >> 31);
+}
+
+static uint32_t rb_random_u32(void)
+{
+    return (uint32_t)(rb_random_next() >> 32);
+}
+
+static int32_t rb_random_range(int32_t low, int32_t high)
+{
+    uint64_t span, rejected, draw;
+    if (high <= low) {
+        return low;
+    }
+    span = (uint64_t)((int64_t)high - low) + 1;
+    rejected = (UINT64_MAX % span + 1) % span;
+    do {
+        draw = rb_random_next();
+    } while (draw > UINT64_MAX - rejected);
+    return (int32_t)((int64_t)low + (int64_t)(draw % span));
+}
+
+static double rb_random_real(void)
+{
+    return (double)(rb_random_next() >> 11) / 9007199254740992.0;
+}
+
+/* Numbers and booleans as text. */
+static int rb_integer_parse_i64(const char *text, int64_t *value)
+{
+    const char *digits = text + (*text == '+' || *text == '-');
+    char *end;
+    long long parsed;
+    if (!isdigit((unsigned char)*digits)) {
+        return 0;
+    }
+    errno = 0;
+    parsed = strtoll(text, &end, 10);
+    if (*end != 0 || errno == ERANGE) {
+        return 0;
+    }
+    *value = parsed;
+    return 1;
+}
+
+static int rb_integer_parse_u64(const char *text, uint64_t *value)
+{
+    char *end;
+    unsigned long long parsed;
+    if (!isdigit((unsigned char)*text)) {
+        return 0;
+    }
+    errno = 0;
+    parsed = strtoull(text, &end, 10);
+    if (*end != 0 || errno == ERANGE) {
+        return 0;
+    }
+    *value = parsed;
+    return 1;
+}
+
+static int rb_float_parse(const char *text, double *value)
+{
+    char *end;
+    double parsed;
+    if (isspace((unsigned char)*text) || strpbrk(text, "xX") != NULL) {
+        return 0;
+    }
+    errno = 0;
+    parsed = strtod(text, &end);
+    if (end == text || *end != 0 || errno == ERANGE || !isfinite(parsed)) {
+        return 0;
+    }
+    *value = parsed;
+    return 1;
+}
+
+static int rb_boolean_parse(const char *text, int *value)
+{
+    if (strcasecmp(text, "true") != 0 && strcasecmp(text, "false") != 0) {
+        return 0;
+    }
+    *value = strcasecmp(text, "true") == 0;
+    return 1;
+}
+
+static int rb_integer_format_i64(int64_t value, char *buffer, size_t capacity)
+{
+    int length = snprintf(buffer, capacity, "%" PRId64, value);
+    return length >= 0 && (size_t)length < capacity;
+}
+
+static int rb_integer_format_u64(uint64_t value, char *buffer, size_t capacity)
+{
+    int length = snprintf(buffer, capacity, "%" PRIu64, value);
+    return length >= 0 && (size_t)length < capacity;
+}
+
+static int rb_float_format(double value, int digits, char *buffer, size_t capacity)
+{
+    int length = snprintf(buffer, capacity, "%.*f", digits, value);
+    return length >= 0 && (size_t)length < capacity;
+}
+
+static const char *rb_boolean_format(int value)
+{
+    return value ? "true" : "false";
+}
+
+/* Strings and regular expressions. */
+
+/* Stores what fits of text (length bytes) and a NUL in buffer: 1 when the whole text fits. */
+static int rb_text_store(char *buffer, size_t capacity, const char *text, size_t length)
+{
+    if (capacity == 0) {
+        return 0;
+    }
+    memmove(buffer, text, length < capacity ? length : capacity - 1);
+    buffer[length < capacity ? length : capacity - 1] = 0;
+    return length < capacity;
+}
+
+static size_t rb_string_length(const char *text)
+{
+    return strlen(text);
+}
+
+static int rb_string_concat(char *destination, size_t capacity, const char *first, const char *second)
+{
+    size_t first_length = strlen(first), second_length = strlen(second);
+    char *joined = malloc(first_length + second_length + 1);
+    int fits;
+    if (joined == NULL) {
+        return 0;
+    }
+    memcpy(joined, first, first_length);
+    memcpy(joined + first_length, second, second_length);
+    fits = rb_text_store(destination, capacity, joined, first_length + second_length);
+    free(joined);
+    return fits;
+}
+
+static int rb_string_copy(char *destination, size_t capacity, const char *source)
+{
+    return rb_text_store(destination, capacity, source, strlen(source));
+}
+
+static int rb_string_equals(const char *left, const char *right)
+{
+    return strcmp(left, right) == 0;
+}
+
+static int rb_string_utf8_valid(const char *text)
+{
+    const unsigned char *next = (const unsigned char *)text;
+    while (*next != 0) {
+        unsigned lead = *next++;
+        int following = lead < 0x80 ? 0 : (lead & 0xE0) == 0xC0 ? 1 : (lead & 0xF0) == 0xE0 ? 2 : (lead & 0xF8) == 0xF0 ? 3 : -1;
+        uint32_t code = following == 0 ? lead : lead & (0x3Fu >> following);
+        static const uint32_t smallest[] = { 0, 0x80, 0x800, 0x10000 };
+        if (following < 0) {
+            return 0;
+        }
+        for (int index = 0; index < following; index++, next++) {
+            if ((*next & 0xC0) != 0x80) {
+                return 0;
+            }
+            code = (code << 6) | (*next & 0x3Fu);
+        }
+        if (code < smallest[following] || code > 0x10FFFF || (code >= 0xD800 && code <= 0xDFFF)) {
+            return 0;
+        }
+    }
+    return 1;
+}
+
+/* Runs the POSIX extended pattern on text: 1 when it matches somewhere, or the whole text when whole. */
+static int rb_regex_find(const char *text, const char *pattern, int whole)
+{
+    regex_t regex;
+    regmatch_t match;
+    int found;
+    if (regcomp(&regex, pattern, REG_EXTENDED) != 0) {
+        return 0;
+    }
+    found = regexec(&regex, text, 1, &match, 0) == 0;
+    regfree(&regex);
+    return found && (!whole || (match.rm_so == 0 && (size_t)match.rm_eo == strlen(text)));
+}
+
+static int rb_regex_match(const char *text, const char *pattern)
+{
+    return rb_regex_find(text, pattern, 1);
+}
+
+static int rb_regex_search(const char *text, const char *pattern)
+{
+    return rb_regex_find(text, pattern, 0);
 }

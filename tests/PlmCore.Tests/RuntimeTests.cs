@@ -1,0 +1,104 @@
+namespace PlmCore.Tests;
+
+public sealed class RuntimeTests
+{
+    [Fact]
+    public void RandomNumbersRepeatForASeedAndStayInRange()
+    {
+        string source = """
+            DECLARE FIRST UINT32;
+            DECLARE SECOND UINT32;
+            DECLARE OK INTEGER;
+            DECLARE I INTEGER;
+            DECLARE V INTEGER;
+            DECLARE X REAL;
+            DECLARE BAD INTEGER;
+            DECLARE ONES INTEGER;
+            DECLARE SIXES INTEGER;
+            DO;
+                OK = RANDOM_SEED(7);
+                FIRST = RANDOM_UINT32();
+                SECOND = RANDOM_UINT32();
+                OK = RANDOM_SEED(7);
+                PRINT((FIRST = RANDOM_UINT32()) AND (SECOND = RANDOM_UINT32()), (FIRST <> SECOND));
+                DO I = 1 TO 2000;
+                    V = RANDOM_RANGE(1, 6);
+                    IF V < 1 OR V > 6 THEN BAD = BAD + 1; END;
+                    IF V = 1 THEN ONES = ONES + 1; END;
+                    IF V = 6 THEN SIXES = SIXES + 1; END;
+                    X = RANDOM_REAL();
+                    IF X < 0 OR X >= 1 THEN BAD = BAD + 1; END;
+                END;
+                PRINT(BAD, (ONES > 0) AND (SIXES > 0));
+            END;
+            """;
+
+        Assert.Equal("1 1\n0 1\n", PlmRunner.Run(source));
+    }
+
+    [Fact]
+    public void NumbersAndBooleansGoToTextAndBack()
+    {
+        string source = """
+            DECLARE N INT64;
+            DECLARE U UINT64;
+            DECLARE R REAL;
+            DECLARE F BOOLEAN;
+            DECLARE OK INTEGER;
+            DECLARE TEXT(32) BYTE;
+            DO;
+                OK = PARSE_INT64("-9000000000", N);
+                OK = FORMAT_INT64(N, TEXT, 32);
+                PRINT(OK, TEXT);
+                OK = PARSE_UINT64("18446744073709551615", U);
+                OK = FORMAT_UINT64(U, TEXT, 32);
+                PRINT(OK, TEXT);
+                OK = PARSE_REAL("2.5e1", R);
+                OK = FORMAT_REAL(R / 3, 2, TEXT, 32);
+                PRINT(OK, TEXT);
+                PRINT(PARSE_BOOLEAN(BOOLEAN_TEXT(TRUE), F), F);
+                N = 5;
+                PRINT(PARSE_INT64("12x", N), N);
+            END;
+            """;
+
+        Assert.Equal("1 -9000000000\n1 18446744073709551615\n1 8.33\n1 1\n0 5\n", PlmRunner.Run(source));
+    }
+
+    [Fact]
+    public void StringsAreCopiedJoinedComparedAndChecked()
+    {
+        string source = """
+            DECLARE OK INTEGER;
+            DECLARE TEXT(32) BYTE;
+            DECLARE SMALL(4) BYTE;
+            DO;
+                OK = STRING_COPY(TEXT, 32, "abc");
+                OK = STRING_CONCAT(TEXT, 32, TEXT, "!");
+                PRINT(TEXT, STRING_LENGTH(TEXT), STRING_EQUALS(TEXT, "abc!"), STRING_EQUALS(TEXT, "abc"));
+                TEXT(0) = 195;
+                TEXT(1) = 169;
+                TEXT(2) = 0;
+                PRINT(STRING_UTF8_VALID(TEXT));
+                TEXT(1) = 40;
+                PRINT(STRING_UTF8_VALID(TEXT));
+                PRINT(STRING_COPY(SMALL, 4, "abcdef"), SMALL);
+            END;
+            """;
+
+        Assert.Equal("abc! 4 1 0\n1\n0\n0 abc\n", PlmRunner.Run(source));
+    }
+
+    [Fact]
+    public void RegularExpressionsSearchOrMatchTheWholeText()
+    {
+        string source = """
+            DO;
+                PRINT(REGEX_SEARCH("abc123", "[0-9]+"), REGEX_MATCH("abc123", "[0-9]+"));
+                PRINT(REGEX_MATCH("abc123", "[a-z]+[0-9]+"), REGEX_SEARCH("abc", "("));
+            END;
+            """;
+
+        Assert.Equal("1 0\n1 0\n", PlmRunner.Run(source));
+    }
+}
