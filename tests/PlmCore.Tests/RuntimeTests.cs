@@ -101,4 +101,61 @@ public sealed class RuntimeTests
 
         Assert.Equal("1 0\n1 0\n", PlmRunner.Run(source));
     }
+
+    [Fact]
+    public void JsonFilesAreWrittenAndReadBack()
+    {
+        string source = """
+            DECLARE TEXT(64) BYTE;
+            DECLARE NAME(16) BYTE;
+            DECLARE OK INTEGER;
+            DO;
+                OK = JSON_WRITE_STRING_FILE("name.json", "name", "Ada");
+                OK = JSON_READ_FILE("name.json", TEXT, 64);
+                OK = JSON_GET_STRING(TEXT, "name", NAME, 16);
+                PRINT(OK, NAME);
+                OK = JSON_WRITE_FILE("own.json", "[1, 2]");
+                PRINT(JSON_READ_FILE("own.json", TEXT, 64), TEXT, JSON_READ_FILE("missing.json", TEXT, 64));
+            END;
+            """;
+
+        Assert.Equal("1 Ada\n1 [1, 2] 0\n", PlmRunner.Run(source));
+    }
+
+    [Fact]
+    public void JsonMembersAreFoundOnlyWithTheirType()
+    {
+        string source = """
+            DECLARE JSON(128) BYTE;
+            DECLARE TEXT(16) BYTE;
+            DECLARE R REAL;
+            DECLARE N INTEGER;
+            DECLARE B BYTE;
+            DECLARE OK INTEGER;
+            DO;
+                OK = STRING_COPY(JSON, 128, "{""x"": 2.5, ""inner"": {""k"": 1}, ""b"": true, ""s"": ""a\"b\\c""}");
+                PRINT(JSON_GET_NUMBER(JSON, "x", R), R, JSON_GET_NUMBER(JSON, "x", N), N);
+                PRINT(JSON_GET_BOOLEAN(JSON, "b", B), B, JSON_GET_STRING(JSON, "s", TEXT, 16), TEXT);
+                PRINT(JSON_GET_NUMBER(JSON, "k", R), JSON_GET_NUMBER(JSON, "s", R), JSON_GET_STRING(JSON, "inner", TEXT, 16));
+                PRINT(JSON_GET_BOOLEAN("{""b"": true", "b", B));
+            END;
+            """;
+
+        Assert.Equal("1 2.5 1 2\n1 1 1 a\"b\\c\n0 0 0\n0\n", PlmRunner.Run(source));
+    }
+
+    [Fact]
+    public void JsonEncodeStringEscapesQuotesAndBackslashes()
+    {
+        string source = """
+            DECLARE TEXT(16) BYTE;
+            DECLARE OK INTEGER;
+            DO;
+                OK = JSON_ENCODE_STRING("a""b\c", TEXT, 16);
+                PRINT(OK, TEXT);
+            END;
+            """;
+
+        Assert.Equal("1 \"a\\\"b\\\\c\"\n", PlmRunner.Run(source));
+    }
 }

@@ -12,6 +12,7 @@
 #include <string.h>
 #include <strings.h>
 #include <time.h>
+#include <jansson.h>
 
 /* Console: PRINT and READ. */
 static int rb_console_line_started;
@@ -323,4 +324,89 @@ static int rb_regex_match(const char *text, const char *pattern)
 static int rb_regex_search(const char *text, const char *pattern)
 {
     return rb_regex_find(text, pattern, 0);
+}
+
+/* JSON, through Jansson. */
+static int rb_json_read_file(const char *path, char *buffer, size_t capacity)
+{
+    FILE *file = fopen(path, "rb");
+    size_t length;
+    int read;
+    if (file == NULL) {
+        return 0;
+    }
+    length = fread(buffer, 1, capacity, file);
+    read = !ferror(file);
+    fclose(file);
+    return rb_text_store(buffer, capacity, buffer, length) && read;
+}
+
+static int rb_json_write_file(const char *path, const char *json)
+{
+    FILE *file = fopen(path, "wb");
+    int written;
+    if (file == NULL) {
+        return 0;
+    }
+    written = fputs(json, file) >= 0;
+    return fclose(file) == 0 && written;
+}
+
+static int rb_json_write_string_file(const char *path, const char *key, const char *value)
+{
+    json_t *object = json_pack("{ss}", key, value);
+    int written = object != NULL && json_dump_file(object, path, 0) == 0;
+    json_decref(object);
+    return written;
+}
+
+/* The member key of the top-level object in json, or NULL; the caller frees *root. */
+static json_t *rb_json_member(const char *json, const char *key, json_t **root)
+{
+    *root = json_loads(json, 0, NULL);
+    return json_is_object(*root) ? json_object_get(*root, key) : NULL;
+}
+
+static int rb_json_get_string(const char *json, const char *key, char *buffer, size_t capacity)
+{
+    json_t *root;
+    json_t *member = rb_json_member(json, key, &root);
+    int found = json_is_string(member)
+        && rb_text_store(buffer, capacity, json_string_value(member), json_string_length(member));
+    json_decref(root);
+    return found;
+}
+
+static int rb_json_get_number(const char *json, const char *key, double *value)
+{
+    json_t *root;
+    json_t *member = rb_json_member(json, key, &root);
+    int found = json_is_number(member);
+    if (found) {
+        *value = json_number_value(member);
+    }
+    json_decref(root);
+    return found;
+}
+
+static int rb_json_get_boolean(const char *json, const char *key, int *value)
+{
+    json_t *root;
+    json_t *member = rb_json_member(json, key, &root);
+    int found = json_is_boolean(member);
+    if (found) {
+        *value = json_is_true(member);
+    }
+    json_decref(root);
+    return found;
+}
+
+static int rb_json_encode_string(const char *text, char *buffer, size_t capacity)
+{
+    json_t *string = json_string(text);
+    char *encoded = string != NULL ? json_dumps(string, JSON_ENCODE_ANY) : NULL;
+    int fits = encoded != NULL && rb_text_store(buffer, capacity, encoded, strlen(encoded));
+    free(encoded);
+    json_decref(string);
+    return fits;
 }
