@@ -158,4 +158,57 @@ public sealed class RuntimeTests
 
         Assert.Equal("1 \"a\\\"b\\\\c\"\n", PlmRunner.Run(source));
     }
+
+    [Fact]
+    public void DigestsMatchThePublishedVectors()
+    {
+        string source = """
+            DECLARE HEX(80) BYTE;
+            DECLARE DATA(3) BYTE;
+            DECLARE OK INTEGER;
+            DO;
+                OK = CRYPTO_SHA1("abc", 3, HEX, 80);
+                PRINT(HEX);
+                OK = CRYPTO_SHA224("abc", 3, HEX, 80);
+                PRINT(HEX);
+                DATA(0) = 97;
+                DATA(1) = 98;
+                DATA(2) = 99;
+                OK = CRYPTO_SHA256(DATA, 3, HEX, 80);
+                PRINT(OK, HEX);
+            END;
+            """;
+
+        Assert.Equal(
+            "a9993e364706816aba3e25717850c26c9cd0d89d\n" +
+            "23097d223405d8228642a477bda255b32aadbce4bda0b3f7e36c9da7\n" +
+            "1 ba7816bf8f01cfea414140de5dae2223b00361a396177a9cb410ff61f20015ad\n",
+            PlmRunner.Run(source));
+    }
+
+    [Fact]
+    public void Base64AndHexDecodeWhatTheyEncode()
+    {
+        string source = """
+            DECLARE TEXT(32) BYTE;
+            DECLARE BYTES(32) BYTE;
+            DECLARE N INTEGER;
+            DECLARE OK INTEGER;
+            DO;
+                OK = CRYPTO_BASE64_ENCODE("hello", 5, TEXT, 32);
+                PRINT(TEXT, CRYPTO_BASE64_DECODE(TEXT, BYTES, 32, N), N, BYTES);
+                OK = CRYPTO_HEX_ENCODE("Hi!", 3, TEXT, 32);
+                PRINT(TEXT, CRYPTO_HEX_DECODE("48692A", BYTES, 32, N), N, BYTES);
+                PRINT(CRYPTO_BASE64_DECODE("aGVsbA=x", BYTES, 32, N), CRYPTO_HEX_DECODE("486", BYTES, 32, N));
+            END;
+            """;
+
+        Assert.Equal("aGVsbG8= 1 5 hello\n486921 1 3 Hi*\n0 0\n", PlmRunner.Run(source));
+    }
+
+    [Fact]
+    public void Crc32OfTheCheckString()
+    {
+        Assert.Equal("3421780262\n", PlmRunner.Run("""DO; PRINT(CRYPTO_CRC32("123456789", 9)); END;"""));
+    }
 }

@@ -13,6 +13,8 @@
 #include <strings.h>
 #include <time.h>
 #include <jansson.h>
+#include <openssl/evp.h>
+#include <zlib.h>
 
 /* Console: PRINT and READ. */
 static int rb_console_line_started;
@@ -409,4 +411,115 @@ static int rb_json_encode_string(const char *text, char *buffer, size_t capacity
     free(encoded);
     json_decref(string);
     return fits;
+}
+
+/* Crypto and encodings: digests and Base64 through libcrypto, CRC-32 through zlib, hex by hand. */
+static int rb_crypto_hex_encode(const unsigned char *input, size_t length, char *buffer, size_t capacity)
+{
+    static const char digits[] = "0123456789abcdef";
+    char *text = malloc(length * 2 + 1);
+    int fits;
+    if (text == NULL) {
+        return 0;
+    }
+    for (size_t index = 0; index < length; index++) {
+        text[index * 2] = digits[input[index] >> 4];
+        text[index * 2 + 1] = digits[input[index] & 15];
+    }
+    fits = rb_text_store(buffer, capacity, text, length * 2);
+    free(text);
+    return fits;
+}
+
+static int rb_crypto_digest(const EVP_MD *type, const unsigned char *input, size_t length, char *buffer, size_t capacity)
+{
+    unsigned char digest[EVP_MAX_MD_SIZE];
+    unsigned int digest_length;
+    return EVP_Digest(input, length, digest, &digest_length, type, NULL)
+        && rb_crypto_hex_encode(digest, digest_length, buffer, capacity);
+}
+
+static int rb_crypto_sha1(const unsigned char *input, size_t length, char *buffer, size_t capacity)
+{
+    return rb_crypto_digest(EVP_sha1(), input, length, buffer, capacity);
+}
+
+static int rb_crypto_sha224(const unsigned char *input, size_t length, char *buffer, size_t capacity)
+{
+    return rb_crypto_digest(EVP_sha224(), input, length, buffer, capacity);
+}
+
+static int rb_crypto_sha256(const unsigned char *input, size_t length, char *buffer, size_t capacity)
+{
+    return rb_crypto_digest(EVP_sha256(), input, length, buffer, capacity);
+}
+
+static int rb_crypto_base64_encode(const unsigned char *input, size_t length, char *buffer, size_t capacity)
+{
+    unsigned char *text = malloc((length + 2) / 3 * 4 + 1);
+    int fits;
+    if (text == NULL) {
+        return 0;
+    }
+    fits = rb_text_store(buffer, capacity, (const char *)text, (size_t)EVP_EncodeBlock(text, input, (int)length));
+    free(text);
+    return fits;
+}
+
+/* Puts the decoded bytes in buffer, with a NUL after them where there is room. */
+static int rb_crypto_decoded(const unsigned char *bytes, size_t count, unsigned char *buffer, size_t capacity, size_t *length)
+{
+    if (count > capacity) {
+        return 0;
+    }
+    memcpy(buffer, bytes, count);
+    if (count < capacity) {
+        buffer[count] = 0;
+    }
+    *length = count;
+    return 1;
+}
+
+static int rb_crypto_base64_decode(const char *text, unsigned char *buffer, size_t capacity, size_t *length)
+{
+    size_t text_length = strlen(text), padding = 0;
+    unsigned char *bytes;
+    int decoded;
+    while (padding < 2 && padding < text_length && text[text_length - 1 - padding] == '=') {
+        padding++;
+    }
+    if (text_length % 4 != 0 || strspn(text, "ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz0123456789+/") != text_length - padding) {
+        return 0;
+    }
+    bytes = malloc(text_length / 4 * 3 + 1);
+    decoded = bytes != NULL && EVP_DecodeBlock(bytes, (const unsigned char *)text, (int)text_length) >= 0
+        && rb_crypto_decoded(bytes, text_length / 4 * 3 - padding, buffer, capacity, length);
+    free(bytes);
+    return decoded;
+}
+
+static int rb_crypto_hex_decode(const char *text, unsigned char *buffer, size_t capacity, size_t *length)
+{
+    size_t text_length = strlen(text);
+    unsigned char *bytes;
+    int decoded;
+    if (text_length % 2 != 0 || strspn(text, "0123456789abcdefABCDEF") != text_length) {
+        return 0;
+    }
+    bytes = malloc(text_length / 2 + 1);
+    if (bytes == NULL) {
+        return 0;
+    }
+    for (size_t index = 0; index < text_length / 2; index++) {
+        char pair[3] = { text[index * 2], text[index * 2 + 1], 0 };
+        bytes[index] = (unsigned char)strtoul(pair, NULL, 16);
+    }
+    decoded = rb_crypto_decoded(bytes, text_length / 2, buffer, capacity, length);
+    free(bytes);
+    return decoded;
+}
+
+static uint32_t rb_crypto_crc32(const unsigned char *input, size_t length)
+{
+    return (uint32_t)crc32_z(0, input, length);
 }
