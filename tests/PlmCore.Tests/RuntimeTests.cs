@@ -211,4 +211,29 @@ public sealed class RuntimeTests
     {
         Assert.Equal("3421780262\n", PlmRunner.Run("""DO; PRINT(CRYPTO_CRC32("123456789", 9)); END;"""));
     }
+
+    [Fact]
+    public void IntegerHandlesKeepTheirOwnKeys()
+    {
+        string source = """
+            DECLARE A INT64;
+            DECLARE B INT64;
+            DECLARE OK INTEGER;
+            DO;
+                A = HANDLE_CREATE(HANDLE_INTEGER_INTEGER);
+                B = HANDLE_CREATE(HANDLE_INTEGER_INTEGER);
+                OK = HANDLE_SET_II(A, 5, 50);
+                OK = HANDLE_SET_II(A, -3, 30);
+                OK = HANDLE_SET_II(A, 9, 90);
+                OK = HANDLE_SET_II(A, 5, 55);
+                OK = HANDLE_SET_II(B, 5, 7);
+                PRINT(HANDLE_COUNT(A), HANDLE_GET_II(A, 5), HANDLE_GET_II(A, -3), HANDLE_GET_II(A, 4), HANDLE_GET_II(B, 5));
+                PRINT(HANDLE_DELETE_INTEGER(A, 9), HANDLE_HAS_INTEGER(A, 9), HANDLE_DELETE_INTEGER(A, 9), HANDLE_COUNT(A));
+                PRINT(HANDLE_CLEAR(A), HANDLE_COUNT(A), HANDLE_HAS_INTEGER(A, 5), HANDLE_COUNT(B));
+                PRINT(HANDLE_DESTROY(B), HANDLE_COUNT(B), HANDLE_GET_II(B, 5), HANDLE_SET_II(B, 1, 1), HANDLE_CREATE(3));
+            END;
+            """;
+
+        Assert.Equal("3 55 30 0 7\n1 0 0 2\n1 0 0 1\n1 0 0 0 0\n", PlmRunner.Run(source));
+    }
 }

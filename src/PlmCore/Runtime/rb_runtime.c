@@ -523,3 +523,129 @@ static uint32_t rb_crypto_crc32(const unsigned char *input, size_t length)
 {
     return (uint32_t)crc32_z(0, input, length);
 }
+
+/* Handles: each live handle of kind 4 (HANDLE_INTEGER_INTEGER) is a map of keys kept sorted. */
+typedef struct {
+    int live;
+    int64_t *keys;
+    int64_t *values;
+    size_t count;
+} rb_handle_map;
+
+static rb_handle_map *rb_handles;
+static int64_t rb_handle_total;
+
+static rb_handle_map *rb_handle_find(int64_t handle)
+{
+    return handle > 0 && handle <= rb_handle_total && rb_handles[handle - 1].live ? &rb_handles[handle - 1] : NULL;
+}
+
+/* Where key stands in the map's sorted keys, or where it would go. */
+static size_t rb_handle_slot(const rb_handle_map *map, int64_t key)
+{
+    size_t low = 0, high = map->count;
+    while (low < high) {
+        size_t middle = low + (high - low) / 2;
+        if (map->keys[middle] < key) {
+            low = middle + 1;
+        } else {
+            high = middle;
+        }
+    }
+    return low;
+}
+
+static int64_t rb_handle_create(int64_t kind)
+{
+    rb_handle_map *grown;
+    if (kind != 4 || (grown = realloc(rb_handles, (size_t)(rb_handle_total + 1) * sizeof *rb_handles)) == NULL) {
+        return 0;
+    }
+    rb_handles = grown;
+    rb_handles[rb_handle_total] = (rb_handle_map){ 1, NULL, NULL, 0 };
+    return ++rb_handle_total;
+}
+
+static int rb_handle_set_ii(int64_t handle, int64_t key, int64_t value)
+{
+    rb_handle_map *map = rb_handle_find(handle);
+    size_t slot;
+    int64_t *keys, *values;
+    if (map == NULL) {
+        return 0;
+    }
+    slot = rb_handle_slot(map, key);
+    if (slot < map->count && map->keys[slot] == key) {
+        map->values[slot] = value;
+        return 1;
+    }
+    keys = realloc(map->keys, (map->count + 1) * sizeof *keys);
+    if (keys != NULL) {
+        map->keys = keys;
+    }
+    values = keys != NULL ? realloc(map->values, (map->count + 1) * sizeof *values) : NULL;
+    if (values == NULL) {
+        return 0;
+    }
+    map->values = values;
+    memmove(keys + slot + 1, keys + slot, (map->count - slot) * sizeof *keys);
+    memmove(values + slot + 1, values + slot, (map->count - slot) * sizeof *values);
+    keys[slot] = key;
+    values[slot] = value;
+    map->count++;
+    return 1;
+}
+
+static int rb_handle_has_integer(int64_t handle, int64_t key)
+{
+    rb_handle_map *map = rb_handle_find(handle);
+    size_t slot = map != NULL ? rb_handle_slot(map, key) : 0;
+    return map != NULL && slot < map->count && map->keys[slot] == key;
+}
+
+static int64_t rb_handle_get_ii(int64_t handle, int64_t key)
+{
+    return rb_handle_has_integer(handle, key) ? rb_handles[handle - 1].values[rb_handle_slot(&rb_handles[handle - 1], key)] : 0;
+}
+
+static int rb_handle_delete_integer(int64_t handle, int64_t key)
+{
+    rb_handle_map *map = rb_handle_find(handle);
+    size_t slot;
+    if (!rb_handle_has_integer(handle, key)) {
+        return 0;
+    }
+    slot = rb_handle_slot(map, key);
+    map->count--;
+    memmove(map->keys + slot, map->keys + slot + 1, (map->count - slot) * sizeof *map->keys);
+    memmove(map->values + slot, map->values + slot + 1, (map->count - slot) * sizeof *map->values);
+    return 1;
+}
+
+static int rb_handle_count(int64_t handle)
+{
+    rb_handle_map *map = rb_handle_find(handle);
+    return map != NULL ? (int)map->count : 0;
+}
+
+static int rb_handle_clear(int64_t handle)
+{
+    rb_handle_map *map = rb_handle_find(handle);
+    if (map == NULL) {
+        return 0;
+    }
+    map->count = 0;
+    return 1;
+}
+
+static int rb_handle_destroy(int64_t handle)
+{
+    rb_handle_map *map = rb_handle_find(handle);
+    if (map == NULL) {
+        return 0;
+    }
+    free(map->keys);
+    free(map->values);
+    *map = (rb_handle_map){ 0, NULL, NULL, 0 };
+    return 1;
+}
