@@ -55,6 +55,23 @@ public sealed class CoreTests
     }
 
     [Fact]
+    public void PrintItemsMayBeginWithAVariable()
+    {
+        string source = """
+            DECLARE N INTEGER;
+            DECLARE B(4) BYTE;
+            DO;
+                N = 4;
+                B(0) = 65;
+                PRINT(N + 1, B(0), N, B);
+                PRINT(N * N > 10);
+            END;
+            """;
+
+        Assert.Equal("5 65 4 A\n1\n", PlmRunner.Run(source));
+    }
+
+    [Fact]
     public void ReadTakesNumbersAndLinesAndKeepsAVariableOnBadInput()
     {
         string source = """

@@ -418,13 +418,13 @@ internal sealed class PlmParser
             {
                 items.Add((Take().Text, null, true));
             }
-            else if (IsIdentifier() && _variables.TryGetValue(Normalize(Current.Text), out PlmVariable? textVariable)
+            else if (IsIdentifier() && Peek(1).Text is "," or ")" && _variables.TryGetValue(Normalize(Current.Text), out PlmVariable? textVariable)
                      && textVariable.IsArray && textVariable.CType == "uint8_t")
             {
                 Take();
                 items.Add(("(const char*)" + textVariable.Name, null, true));
             }
-            else if (IsIdentifier() && _variables.TryGetValue(Normalize(Current.Text), out PlmVariable? numericVariable)
+            else if (IsIdentifier() && Peek(1).Text is "," or ")" && _variables.TryGetValue(Normalize(Current.Text), out PlmVariable? numericVariable)
                      && !numericVariable.IsArray)
             {
                 Take();
