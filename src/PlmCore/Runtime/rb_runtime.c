@@ -17,6 +17,8 @@
 #include <zlib.h>
 
 /* Console: PRINT and READ. */
+static int rb_float_parse(const char *text, double *value);
+
 static int rb_console_line_started;
 
 static void rb_console_write_text(const char *text)
@@ -63,20 +65,18 @@ static int rb_console_read_line(char *buffer, size_t capacity)
 static int rb_console_read_number(double *value)
 {
     char line[512];
-    char *end;
-    double parsed;
+    char *start = line;
+    size_t length;
     if (!rb_console_read_line(line, sizeof line)) {
         return 0;
     }
-    parsed = strtod(line, &end);
-    while (isspace((unsigned char)*end)) {
-        end++;
+    while (isspace((unsigned char)*start)) {
+        start++;
     }
-    if (end == line || *end != 0 || !isfinite(parsed)) {
-        return 0;
+    for (length = strlen(start); length > 0 && isspace((unsigned char)start[length - 1]); length--) {
+        start[length - 1] = 0;
     }
-    *value = parsed;
-    return 1;
+    return rb_float_parse(start, value);
 }
 
 /* Arguments and time. */
@@ -596,26 +596,37 @@ static int rb_handle_set_ii(int64_t handle, int64_t key, int64_t value)
     return 1;
 }
 
-static int rb_handle_has_integer(int64_t handle, int64_t key)
+/* The live map of handle that holds key, with the key's place in *slot; NULL when there is none. */
+static rb_handle_map *rb_handle_holding(int64_t handle, int64_t key, size_t *slot)
 {
     rb_handle_map *map = rb_handle_find(handle);
-    size_t slot = map != NULL ? rb_handle_slot(map, key) : 0;
-    return map != NULL && slot < map->count && map->keys[slot] == key;
+    if (map == NULL) {
+        return NULL;
+    }
+    *slot = rb_handle_slot(map, key);
+    return *slot < map->count && map->keys[*slot] == key ? map : NULL;
+}
+
+static int rb_handle_has_integer(int64_t handle, int64_t key)
+{
+    size_t slot;
+    return rb_handle_holding(handle, key, &slot) != NULL;
 }
 
 static int64_t rb_handle_get_ii(int64_t handle, int64_t key)
 {
-    return rb_handle_has_integer(handle, key) ? rb_handles[handle - 1].values[rb_handle_slot(&rb_handles[handle - 1], key)] : 0;
+    size_t slot;
+    rb_handle_map *map = rb_handle_holding(handle, key, &slot);
+    return map != NULL ? map->values[slot] : 0;
 }
 
 static int rb_handle_delete_integer(int64_t handle, int64_t key)
 {
-    rb_handle_map *map = rb_handle_find(handle);
     size_t slot;
-    if (!rb_handle_has_integer(handle, key)) {
+    rb_handle_map *map = rb_handle_holding(handle, key, &slot);
+    if (map == NULL) {
         return 0;
     }
-    slot = rb_handle_slot(map, key);
     map->count--;
     memmove(map->keys + slot, map->keys + slot + 1, (map->count - slot) * sizeof *map->keys);
     memmove(map->values + slot, map->values + slot + 1, (map->count - slot) * sizeof *map->values);
