@@ -207,10 +207,11 @@ static int rb_float_parse(const char *text, double *value)
 
 static int rb_boolean_parse(const char *text, int *value)
 {
-    if (strcasecmp(text, "true") != 0 && strcasecmp(text, "false") != 0) {
+    int truth = strcasecmp(text, "true") == 0;
+    if (!truth && strcasecmp(text, "false") != 0) {
         return 0;
     }
-    *value = strcasecmp(text, "true") == 0;
+    *value = truth;
     return 1;
 }
 
