@@ -48,10 +48,13 @@ public sealed class CoreTests
                 CALL CLASSIFY;
                 TOTAL = -5;
                 CALL CLASSIFY;
+                IF NOT TOTAL > 3 THEN
+                    PRINT("not above");
+                END;
             END;
             """;
 
-        Assert.Equal("Sum: 30 7.5\nbig\n9 4\n5 2\n1 0\nsmall\nafter\nbig\n", PlmRunner.Run(source));
+        Assert.Equal("Sum: 30 7.5\nbig\n9 4\n5 2\n1 0\nsmall\nafter\nbig\nnot above\n", PlmRunner.Run(source));
     }
 
     [Fact]

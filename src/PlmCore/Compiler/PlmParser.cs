@@ -915,7 +915,7 @@ internal sealed class PlmParser
         }
         else if (IsWord(token, "NOT") || token.Text is "+" or "-")
         {
-            expression = (IsWord(token, "NOT") ? "!" : token.Text) + "(" + ParseExpression(7) + ")";
+            expression = (IsWord(token, "NOT") ? "!" : token.Text) + "(" + ParseExpression(IsWord(token, "NOT") ? 3 : 7) + ")";
         }
         else if (token.Kind == PlmTokenKind.Identifier)
         {
