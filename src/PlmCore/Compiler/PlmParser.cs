@@ -1026,9 +1026,7 @@ internal sealed class PlmParser
 
     private static string NormalizeNumber(PlmToken token)
     {
-        return token.Text.Contains('.') || token.Text.Contains('e', StringComparison.OrdinalIgnoreCase)
-            ? token.Text
-            : token.Text;
+        return token.Text;
     }
 
     private static string Indent(StringBuilder text, int levels)
