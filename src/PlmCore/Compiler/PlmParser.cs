@@ -399,7 +399,6 @@ internal sealed class PlmParser
 
     private void EmitIo(StringBuilder output, bool write)
     {
-        PlmToken keyword = Previous;
         Expect("(");
         List<(string Value, PlmVariable? Variable, bool Text)> items = [];
         do
@@ -1193,7 +1192,6 @@ internal sealed class PlmParser
     }
 
     private PlmToken Current => _tokens[Math.Min(_position, _tokens.Count - 1)];
-    private PlmToken Previous => _tokens[Math.Max(0, _position - 1)];
     private PlmToken Peek(int offset) => _tokens[Math.Min(_position + offset, _tokens.Count - 1)];
     private PlmToken Take() => _tokens[_position++];
     private bool Is(string value) => Current.Text.Equals(value, StringComparison.OrdinalIgnoreCase);
